@@ -50,9 +50,8 @@ namespace TorsaTec
             if (!Directory.Exists(folder)) throw new InvalidOperationException("未找到所选文件夹。请选择 blivechat 安装目录内的 data/plugins 文件夹。");
             if (!File.Exists(node)) throw new InvalidOperationException("未找到 node.exe。请选择 Node.js 24 的 node.exe。");
             string dir = Path.Combine(folder, "lanririx-live-bridge");
-            Directory.CreateDirectory(dir);
-            File.WriteAllBytes(Path.Combine(dir, "main.js"), Resource("main.js"));
             WritePairing(pairing, dir);
+            File.WriteAllBytes(Path.Combine(dir, "main.js"), Resource("main.js"));
             // Disabled at first: the success message tells the user to enable it in blivechat.
             Dictionary<string, object> plugin = new Dictionary<string, object> { { "name", "六青小站直播桥" }, { "version", "1.6.0" }, { "author", "六青小站" },
                 { "description", "把直播间消息转发到配对的六青小站" }, { "run", "\"" + node + "\" main.js" }, { "enabled", false } };
