@@ -15,7 +15,7 @@ public class InstallTests
         File.WriteAllText(f, "{\"site\":\"" + site + "\",\"room\":\"" + room + "\",\"source\":\"danmakuji\",\"token\":\"" + token + "\"}");
         return f;
     }
-    static Dictionary<string, object> Landed(string dir) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(dir, "lanririx-pairing.json"))); }
+    static Dictionary<string, object> Json(string dir, string name = "lanririx-pairing.json") { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(dir, name))); }
 
     [Fact]
     public void ImportReadsThePairingAndRejectsAnInvalidOne()
@@ -36,7 +36,7 @@ public class InstallTests
         InstallCore.Install(p, plugins, data, InstallCore.PluginBytes());
         Assert.Equal(InstallCore.PluginBytes(), File.ReadAllBytes(Path.Combine(plugins, "LANRIRIXLiveBridge.dll")));
         Assert.NotEmpty(InstallCore.PluginBytes());
-        Assert.Equal("t1", InstallCore.Text(Landed(data), "token"));
+        Assert.Equal("t1", InstallCore.Text(Json(data), "token"));
         Assert.Equal("[1]", File.ReadAllText(Path.Combine(data, "pending.json")));
         Assert.Throws<InvalidOperationException>(() => InstallCore.Install(p, Path.Combine(plugins, "none"), data, new byte[1]));
     }
@@ -49,11 +49,11 @@ public class InstallTests
         Directory.CreateDirectory(Path.GetDirectoryName(node)); File.WriteAllText(node, "");
         string dir = InstallCore.InstallBlivechat(p, plugins, node);
         Assert.Equal(plugins, Path.GetDirectoryName(dir));
-        Dictionary<string, object> plugin = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(dir, "plugin.json")));
+        Dictionary<string, object> plugin = Json(dir, "plugin.json");
         Assert.StartsWith("\"" + node + "\" ", InstallCore.Text(plugin, "run"));
         Assert.Equal("False", InstallCore.Text(plugin, "enabled"));
         Assert.True(File.Exists(Path.Combine(dir, "main.js")));
-        Assert.Equal("350353", InstallCore.Text(Landed(dir), "room"));
+        Assert.Equal("350353", InstallCore.Text(Json(dir), "room"));
         Assert.Throws<InvalidOperationException>(() => InstallCore.InstallBlivechat(p, "", node));
         Assert.Throws<InvalidOperationException>(() => InstallCore.InstallBlivechat(p, plugins, node + ".missing"));
     }
