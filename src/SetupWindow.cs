@@ -162,8 +162,8 @@ namespace TorsaTec
         private void OpenPage(){
             // Without a pairing, the page opens on this default domain.
             string domain=pairing==null?"https://liveboard.example":InstallCore.Text(pairing,"site");
-            string page=domain+"/tools/board-350353/"+(source.SelectedIndex==2?"huixinghao.html":"index.html");
-            try{Process.Start(new ProcessStartInfo(page){UseShellExecute=true});}catch(Exception){result.Text="未能打开浏览器，请手动访问："+page;}
+            string url=domain+"/tools/board-350353/"+(source.SelectedIndex==2?"huixinghao.html":"index.html");
+            try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception){result.Text="未能打开浏览器，请手动访问："+url;}
         }
         private Dictionary<string,object> RunCheck() { return InstallCore.Check(pairing); }
     }
