@@ -145,7 +145,7 @@ namespace TorsaTec
             try{
                 // The check runs on a pool thread and reads the pairing field there. Await resumes
                 // on the UI thread, so the labels below are set from the UI thread.
-                Func<Dictionary<string,object>> f=RunCheck; Dictionary<string,object> r=await System.Threading.Tasks.Task.Run(f);
+                Dictionary<string,object> r=await System.Threading.Tasks.Task.Run(RunCheck);
                 // The result counts as connected only when its "connected" text is exactly "True".
                 // Any other value shows the waiting message.
                 bool ok=InstallCore.Text(r,"connected")=="True";
