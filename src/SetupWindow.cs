@@ -65,10 +65,10 @@ namespace TorsaTec
             // blivechatFolder starts empty until the user fills it in.
             danmakujiFolder = folder.Text;
             nodeRow.AutoSize = true; nodeRow.MaximumSize = new Size(670, 0); nodePath.Width = 430; nodePath.Text = InstallCore.FindNode();
-            Button ch = new Button(); StyleButton(ch, "选择 node.exe"); ch.Click += delegate {
+            Button chooseNode = new Button(); StyleButton(chooseNode, "选择 node.exe"); chooseNode.Click += delegate {
                 using(OpenFileDialog d=new OpenFileDialog()){d.Title="选择 Node.js 24 的 node.exe";d.Filter="Node.js (node.exe)|node.exe"; if(d.ShowDialog()==DialogResult.OK)nodePath.Text=d.FileName;}
             };
-            nodeRow.Controls.Add(LabelText("Node.js 24 路径")); nodeRow.Controls.Add(nodePath); nodeRow.Controls.Add(ch); p.Controls.Add(nodeRow);
+            nodeRow.Controls.Add(LabelText("Node.js 24 路径")); nodeRow.Controls.Add(nodePath); nodeRow.Controls.Add(chooseNode); p.Controls.Add(nodeRow);
             FlowLayoutPanel actions = new FlowLayoutPanel { AutoSize = true, MaximumSize = new Size(670, 0) };
             StyleButton(choose, "更换插件文件夹");
             choose.Click += delegate {
